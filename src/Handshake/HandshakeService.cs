@@ -1,6 +1,7 @@
 using RelayClient.Communication.Interfaces;
 using RelayClient.Handshake.Interfaces;
 using RelayClient.Logger;
+using RelayClient.Models;
 using RelayClient.Settings;
 using RelayClient.Settings.Interfaces;
 using System;
@@ -34,14 +35,12 @@ namespace RelayClient.Handshake
             if (string.IsNullOrWhiteSpace(settings.ClientID))
                 throw new InvalidOperationException("Cannot send handshake: ClientID is missing in settings.");
 
-            // An anonymous object with the same shape as HandshakeMessage, except that Version is
-            // a System.Version, which serializes as an object rather than a string.
-            var frame = new
+            // The version is sent as a string, e.g. "1.0.0.0".
+            var frame = new HandshakeMessage
             {
-                Type = "handshake",
                 WinClientId = settings.ClientID,
                 StructureId = settings.StructureId,
-                Version = Assembly.GetExecutingAssembly().GetName().Version
+                Version = Assembly.GetExecutingAssembly().GetName().Version?.ToString()
             };
 
             string json = JsonSerializer.Serialize(frame);

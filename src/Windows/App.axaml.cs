@@ -183,6 +183,7 @@ public class App : Application
                 ToolTipText = Title + " - " + "Déconnecté",
                 Menu = menu
             };
+            _trayIcon.Clicked += TrayIconClicked;
 
 
             // The tray icon collection is attached to the Application. It is created on first use

@@ -186,7 +186,7 @@ public class UpdateBackgroundService
 
                 if (!string.Equals(localHash, info.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
-                    AppLogger.Error(null, "Erreur d'intégrité : Hash attendu " + info.Sha256 + ", reçu " + localHash);
+                    AppLogger.Error("Erreur d'intégrité : Hash attendu " + info.Sha256 + ", reçu " + localHash);
 
                     if (File.Exists(tempPath)) File.Delete(tempPath);
 
