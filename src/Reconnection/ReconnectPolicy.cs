@@ -65,15 +65,17 @@ namespace RelayClient.Reconnection
         }
 
         /// <summary>
-        /// Ends a wait under way (it throws OperationCanceledException) and makes the next
-        /// DelayAsync return at once.
+        /// Ends a wait under way (it throws OperationCanceledException); without one, the next
+        /// DelayAsync returns at once.
         /// </summary>
         public void ForceImmediate()
         {
             lock (_lock)
             {
-                _skipNextDelay = true;
-                _waitCts?.Cancel();
+                if (_waitCts != null)
+                    _waitCts.Cancel();
+                else
+                    _skipNextDelay = true;
             }
         }
     }

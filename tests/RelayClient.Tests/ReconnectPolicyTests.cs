@@ -19,16 +19,18 @@ public class ReconnectPolicyTests
     }
 
     [Fact]
-    public async Task ForceImmediate_EndsTheWaitUnderWay_AndSkipsTheNextOne()
+    public async Task ForceImmediate_EndsTheWaitUnderWay_OrSkipsTheNextOne()
     {
         var time = new FakeTimeProvider();
         var policy = new ReconnectPolicy(time);
 
         var wait = policy.DelayAsync(CancellationToken.None);
         policy.ForceImmediate();
-
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => wait);
+
+        policy.ForceImmediate();
         Assert.True(policy.DelayAsync(CancellationToken.None).IsCompleted);
+        Assert.False(policy.DelayAsync(CancellationToken.None).IsCompleted);
     }
 
     private static async Task AssertWaits(ReconnectPolicy policy, FakeTimeProvider time, int seconds)
