@@ -3,6 +3,7 @@ using System.Text.Json;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using RelayClient.PrintersManagement;
 using RelayClient.Windows;
@@ -72,5 +73,21 @@ public class TrayTests
         Assert.Contains("relay-a", names);
         Assert.DoesNotContain("gone", names);
         Assert.Contains(PrinterItems(), i => i.Header!.EndsWith("relay-b"));
+    }
+
+    [AvaloniaFact]
+    public void About_ShowsTheVersion_AndQuitAsksForConfirmation()
+    {
+        var opened = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => opened.Add(window));
+
+        ((INativeMenuItemExporterEventsImplBridge)Tray.Menu!.Items.OfType<NativeMenuItem>().Single(i => i.Header == "À Propos")).RaiseClicked();
+
+        var about = Assert.Single(opened, w => w.Title == "À Propos");
+        var panel = (StackPanel)about.Content!;
+        Assert.Contains(panel.Children.OfType<TextBlock>(), t => t.Text == "Version 1.0.0.0");
+        panel.Children.OfType<Grid>().Single().Children.OfType<Button>().Single(b => (string?)b.Content == "Quitter")
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains(opened, w => w.Title == "Fermeture");
     }
 }
