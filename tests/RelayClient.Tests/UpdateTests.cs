@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Avalonia.Headless.XUnit;
 using PelleVia.Update;
@@ -80,6 +81,31 @@ public sealed class UpdateTests : IDisposable
         stop.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
         Assert.Equal(2, dialogs.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Download_WhenInstallIsDeclined_StartsNoInstaller()
+    {
+        Serve("9.9.8", sha256: Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("installer bytes"))));
+        var installer = Path.Combine(Path.GetTempPath(), "Setup_RelayClient_9.9.8.exe");
+        var dialogs = new List<string>();
+        using var stop = new CancellationTokenSource();
+
+        // "Oui" to the offer, "Non" to "Installer maintenant ?".
+        var run = new UpdateBackgroundService((message, isConfirm) =>
+        {
+            dialogs.Add(message);
+            return Task.FromResult(dialogs.Count == 1);
+        }).StartAsync(stop.Token);
+
+        await TestEnvironment.WaitUntil(() => dialogs.Count >= 2);
+        Assert.StartsWith("Téléchargement terminé", dialogs[1]);
+        Assert.Equal(2, dialogs.Count);
+        Assert.True(File.Exists(installer));
+
+        File.Delete(installer);
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => run);
     }
 
     public void Dispose() => _listener.Close();

@@ -233,6 +233,11 @@ public class UpdateBackgroundService
                     }
                 }
             }
+            else if (!runNow)
+            {
+                // 🔹 Refus d'une mise à jour non obligatoire : l'installeur est supprimé à la prochaine vérification
+                return;
+            }
 
             // On lance l'installeur
             Process.Start(new ProcessStartInfo
