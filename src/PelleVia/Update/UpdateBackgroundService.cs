@@ -174,9 +174,10 @@ public class UpdateBackgroundService
             // Fermer la fenêtre de progression avant affichage d’un message
             downloadWindow.Close();
 
-            // Vérifie les informations de mise à jour pour obtenir un éventuel hash SHA256.
+            // Vérifie les informations de mise à jour pour obtenir un éventuel hash SHA256 ;
+            // si cette vérification échoue, celles de la première restent.
             var (updatedInfo, _) = await _updateService.CheckAsync();
-            info = updatedInfo;
+            info = updatedInfo ?? info;
 
             if (!string.IsNullOrEmpty(info.Sha256))
             {
