@@ -37,6 +37,8 @@ public partial class SettingsWindow : Window
         Title = $"Minefen - Paramètres {assemblyName} Client";
 
         LoadSettings();
+        // Closing only hides the window (App cancels it): the discarded edits are dropped as on Cancel.
+        Closing += (_, _) => LoadSettings();
     }
     private void LoadLogo()
     {
@@ -104,6 +106,8 @@ public partial class SettingsWindow : Window
 
     private void OnCancelClick(object? sender, RoutedEventArgs e)
     {
+        // The window is shown again later, so the fields go back to the stored settings.
+        LoadSettings();
         this.Hide();
     }
 
