@@ -97,8 +97,8 @@ public class PrinterStorageService : IPrinterStorageService
             .GetInstalledPrinters()
             .ToList();
 
-        // If the file is missing or deserializes to null, the list stays empty, so the OS default
-        // is chosen.
+        // If the file is missing, empty, invalid or deserializes to null, the list stays empty, so
+        // the OS default is chosen.
         var storedPrinters = new List<PrinterInfo>();
 
         lock (_lock)
@@ -107,8 +107,7 @@ public class PrinterStorageService : IPrinterStorageService
             {
                 if (File.Exists(_path))
                 {
-                    var savedJson = File.ReadAllText(_path);
-                    storedPrinters = JsonSerializer.Deserialize<List<PrinterInfo>>(savedJson) ?? new List<PrinterInfo>();
+                    storedPrinters = LoadStoredPrinters() ?? new List<PrinterInfo>();
                 }
 
                 // 1. Fix Conflict Logic
