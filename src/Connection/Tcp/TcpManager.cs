@@ -143,8 +143,10 @@ namespace RelayClient.Connection.Tcp
             if (!string.IsNullOrEmpty(sessionId))
                 _correlator.RegisterSession(sessionId, deviceId);
 
-            // Serialises writes so two sends to one device never interleave bytes on the stream.
-            await context.WriteLock.WaitAsync(cancellationToken);
+            // Serialises writes so two sends to one device never interleave bytes on the stream. A
+            // concurrent Disconnect may already have disposed the lock: the device is then gone.
+            try { await context.WriteLock.WaitAsync(cancellationToken); }
+            catch (ObjectDisposedException) { throw new InvalidOperationException($"Device disconnected during send: {deviceId}"); }
             try
             {
                 // Checked again under the lock because the link may have been removed while this
@@ -177,7 +179,9 @@ namespace RelayClient.Connection.Tcp
             }
             finally
             {
-                context?.WriteLock.Release();
+                // A concurrent Disconnect may have disposed the lock; the send's own outcome stands.
+                try { context?.WriteLock.Release(); }
+                catch (ObjectDisposedException) { }
             }
         }
 
@@ -242,8 +246,9 @@ namespace RelayClient.Connection.Tcp
             finally
             {
                 // Every exit path (remote close, error, cancel) removes the link, so the next
-                // ConnectAsync opens a fresh one.
-                Disconnect(deviceId);
+                // ConnectAsync opens a fresh one; a newer link for the same device is left alone.
+                if (_connections.TryGetValue(deviceId, out var current) && current == context)
+                    Disconnect(deviceId);
             }
         }
 
