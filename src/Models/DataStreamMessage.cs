@@ -20,7 +20,7 @@ namespace RelayClient.Models
 
         public string Type { get; set; } = "text";
 
-        public int PayloadSize { get; set; } = default!;
+        public int PayloadSize { get; set; }
 
         public byte[]? Data { get; set; }
 

@@ -169,7 +169,7 @@ public class App : Application
             title_menu.Click += OnTitleClick;
 
             // The printers submenu is always first, even when it has no entries.
-            menu.Items.Add((NativeMenuItemBase)printersMenu);
+            menu.Items.Add(printersMenu);
             menu.Items.Add(reset_item);
             menu.Items.Add(settings_item);
             menu.Items.Add(separator);

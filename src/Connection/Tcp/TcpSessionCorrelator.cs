@@ -59,7 +59,7 @@ namespace RelayClient.Connection.Tcp
                     // first; on failure the search continues.
                     if (_sessions.TryRemove(kvp.Key, out var session))
                     {
-                        AppLogger.Console($"Response correlated ({kvp.Key.ToString()}, Device: {deviceId})");
+                        AppLogger.Console($"Response correlated ({kvp.Key}, Device: {deviceId})");
                         if (OnResponseReceived != null)
                         {
                             try
