@@ -51,8 +51,7 @@ public class PrinterStorageService : IPrinterStorageService
     /// </summary>
     private void initStoragePrinter()
     {
-        List<PrinterInfo> printers = new();
-        printers = _printerDiscoveryService.GetInstalledPrinters().ToList();
+        List<PrinterInfo> printers = _printerDiscoveryService.GetInstalledPrinters().ToList();
 
 
         lock (_lock)
@@ -188,7 +187,7 @@ public class PrinterStorageService : IPrinterStorageService
     {
         // Null when the file is unreadable or holds invalid JSON, and the cached default is then
         // cleared.
-        var printers = LoadStoredPrinters()!;
+        var printers = LoadStoredPrinters();
 
         _defautPrinter = null;
         if (printers == null) return;
@@ -208,8 +207,7 @@ public class PrinterStorageService : IPrinterStorageService
     /// </summary>
     public void UpdatePrinterNameAndStatus()
     {
-        List<PrinterInfo> printers = new();
-        printers = _printerDiscoveryService.GetInstalledPrinters().ToList();
+        List<PrinterInfo> printers = _printerDiscoveryService.GetInstalledPrinters().ToList();
 
         // Only moves the flag when the cached default is still installed. Otherwise the OS default
         // flags are written as they are.
