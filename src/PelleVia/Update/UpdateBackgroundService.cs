@@ -271,9 +271,9 @@ public class UpdateBackgroundService
             {
                 if (File.Exists(tempPath)) File.Delete(tempPath);
             }
-            catch (Exception cpt)
+            catch (Exception cleanupEx)
             {
-                AppLogger.Error(cpt, "Impossible de supprimer le fichier temporaire après erreur");
+                AppLogger.Error(cleanupEx, "Impossible de supprimer le fichier temporaire après erreur");
             }
             AppLogger.Error(ex, $"Erreur download : {ex.Message}");
             await _showDialog($"Erreur lors du téléchargement.\n", false);
